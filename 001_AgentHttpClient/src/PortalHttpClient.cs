@@ -920,7 +920,7 @@ namespace AgentHttpClient
         {
             // The two-digit counter keeps folders sorted in processing order, for example
             // "01_status_id", "02_...". Beyond 99 the width grows and the sort breaks down.
-            var path = messageFolder + "\\" + count.ToString("D2") + "_" + receipt.Status + "_" + receipt.Id;
+            var path = System.IO.Path.Combine(messageFolder, count.ToString("D2") + "_" + receipt.Status + "_" + receipt.Id);
             EnsureInsideFolder(messageFolder, path);
             if (!System.IO.Directory.Exists(path))
             {
