@@ -40,6 +40,8 @@ namespace AgentCore
         public bool IsTest => Url != null && Url.ContainsIgnoreCase("portal5test");
         public bool IsMain => !IsTest;
 
+        public LicenseInfo LicenseInfo => LicenseUtil.GetLicenseInfo(Username, LicenseKey);
+
         public string AuthStr => Convert.ToBase64String(Encoding.UTF8.GetBytes(Username + ":" + Password));
 
         public bool HasUnathorized => unathorizedTime.HasValue;
@@ -69,6 +71,17 @@ namespace AgentCore
             return other == null || Url != other.Url || Username != other.Username || Password != other.Password ||
                    UseProxy != other.UseProxy || ProxyUrl != other.ProxyUrl ||
                    ProxyUserName != other.ProxyUserName || ProxyPassword != other.ProxyPassword;
+        }
+
+        /// <summary>
+        /// Отличаются редактируемые параметры конфигурации
+        /// </summary>
+        public bool IsDifferent(PortalConfig other)
+        {
+            return IsNetworkDifferent(other) || NodeId != other.NodeId || LicenseKey != other.LicenseKey ||
+                   SendActive != other.SendActive || ReceiveActive != other.ReceiveActive || QuotaCheck != other.QuotaCheck ||
+                   ReceivePeriodMinutes != other.ReceivePeriodMinutes || ReceiptCheckDepthHours != other.ReceiptCheckDepthHours ||
+                   DictonariesUpdate != other.DictonariesUpdate || DictonariesList != other.DictonariesList;
         }
 
         public override string ToString()
