@@ -82,7 +82,7 @@ namespace AgentService
                         continue;
                     }
 
-                    node.Portal.GetDictionary(dict, ref result);
+                    node.Portal.GetDictionary(dict, out result);
                     if (!result.IsOk)
                     {
                         return;
@@ -238,7 +238,7 @@ namespace AgentService
                         if (newReceiptsSaved > 0 || DbWorker.CheckMessageReceiptFiles(message, ref result))
                         {
                             LogInfo($"обнаружены не сохраненные файлы статусов сообщения { message.TaskIdStr }");
-                            node.Portal.LoadMessageReceiptsData(message, node.SentFolder, ref result);
+                            node.Portal.LoadMessageReceiptsData(message, node.SentFolder, out result);
                             if (!result.IsOk)
                             {
                                 break;

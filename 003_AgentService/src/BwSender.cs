@@ -77,7 +77,7 @@ namespace AgentService
                 if (message.CreationDate < dateTo) { 
                     // The first failed delete stops the loop; the count covers only what was
                     // deleted before it.
-                    countDeleted += node.Portal.DeleteMessage(message.Id, ref result);
+                    countDeleted += node.Portal.DeleteMessage(message.Id, out result);
                     if (!result.IsOk)
                     {
                         break;
@@ -109,7 +109,7 @@ namespace AgentService
 
                 if (result.IsOk)
                 {
-                    message2Send.message = node.Portal.SendMessage(message2Send, ref result);
+                    message2Send.message = node.Portal.SendMessage(message2Send, out result);
 
                     message2Send.DataSent = result.IsOk;
                     message2Send.TimeSent = DateTime.Now;

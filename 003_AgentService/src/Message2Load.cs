@@ -10,6 +10,7 @@ namespace AgentService
         public bool DataLoaded;
         public bool DataSaved;
         public bool FullReload = true;
+        public string MessageKind { get; set; }
 
         /// <summary>
         /// The destination comes from the message direction: inbox messages go to InFolder, the
