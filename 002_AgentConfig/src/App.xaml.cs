@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using AgentCore;
+using Task = System.Threading.Tasks.Task;
 
 namespace AgentConfig {
     /// <summary>
@@ -81,7 +82,7 @@ namespace AgentConfig {
         }
 
         // Запрос на настройку доступа к БД, пероз вызывает сохранение конфигурации и создание структуры БД
-        public static DbConfig SetupDbConfig(DbConfig dbConfig, string warning) {
+        public static DbConfig SetupDbConfig(DbConfig dbConfig, string warning = null) {
             // This may be called from a worker thread, so the dialog is marshalled to the UI
             // thread.
             var newDbConfig = Current.Dispatcher.Invoke(() => ShowSetupDbConfigDialog(dbConfig, warning));
@@ -179,7 +180,7 @@ namespace AgentConfig {
                     ok = DbWorker.CheckDatabaseConnection(ref res);
                 }
 
-                var dbVersion = DbWorker.GetDatabaseVersion(ref res);
+                var dbVersion = DbWorker.GetDatabaseVersion(out res);
                 if (!res.IsOk) {
                     errorMessage = $"Ошибка получения версии БД: {res.GetMessages()}";
                     return false;
@@ -217,7 +218,7 @@ namespace AgentConfig {
         // Возвращает рабочую папку Агента
         private static string ComposeWorkFolder() {
             // In development mode the folder is two levels above the current directory.
-            var res = DevelopMode ? @"..\.." : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"ValneVio");
+            var res = DevelopMode ? @"..\.." : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"OBVORIOAgent");
             // The folder is created on demand, so every DbConfigFileName access can create it.
             if (!System.IO.Directory.Exists(res)) System.IO.Directory.CreateDirectory(res);
             return res;

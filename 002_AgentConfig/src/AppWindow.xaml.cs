@@ -2,6 +2,7 @@ using AgentConfig;
 using AgentCore;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows;

@@ -63,7 +63,7 @@ namespace AgentConfig
         /// Data and messages are applied before ShowDialog so the panel opens already filled.
         /// Returns true only for a validated OK; Cancel or closing returns false.
         /// </summary>
-        public bool Perform(object data, string info = null, string error = null)
+        public bool Perform(object data = null, string info = null, string error = null)
         {
             SetData(data, info, error);
             return ShowDialog() == true;
