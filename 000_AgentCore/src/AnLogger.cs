@@ -43,9 +43,7 @@ namespace AgentCore
 
         private static void Write(bool system, LogLevel level, string msg, Exception e = null)
         {
-            log.Log(level, e, msg);
-            if (system)
-                LogManager.GetLogger("System").Log(level, e, msg);
+            (system ? LogManager.GetLogger("System") : log).Log(level, e, msg);
         }
 
         public static void Info(string msg) => Write(false, LogLevel.Info, msg);
