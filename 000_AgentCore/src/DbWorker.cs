@@ -711,7 +711,8 @@ namespace AgentCore
             return Run(out result, connection =>
             {
                 var root = message.Id;
-                for (var parent = message.CorrelationId; !string.IsNullOrEmpty(parent) && parent != message.Id;)
+                var visited = new HashSet<string> { message.Id };
+                for (var parent = message.CorrelationId; !string.IsNullOrEmpty(parent) && visited.Add(parent);)
                 {
                     root = parent;
                     parent = (string)Scalar(connection, "SELECT correlation_id FROM tr_msg_in WHERE node_id = @node_id AND guid = @guid",
