@@ -13,12 +13,6 @@ namespace AgentCore
     /// </summary>
     public static class DbWorker
     {
-        static DbWorker()
-        {
-            // даты пишутся и читаются как локальное время
-            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-        }
-
         public static DbConfig Config { get; private set; }
 
         public static void SetConfig(DbConfig config)
@@ -28,11 +22,17 @@ namespace AgentCore
 
         #region helpers
 
+        /// <summary>
+        /// Даты передаются в UTC (timestamptz): момент времени не зависит от часовых поясов сервиса и сервера БД
+        /// </summary>
         private static NpgsqlCommand Command(NpgsqlConnection connection, string sql, params object[] nameValues)
         {
             var cmd = new NpgsqlCommand(sql, connection);
             for (int i = 0; i + 1 < nameValues.Length; i += 2)
-                cmd.Parameters.AddWithValue((string)nameValues[i], nameValues[i + 1] ?? DBNull.Value);
+            {
+                var value = nameValues[i + 1] is DateTime date ? date.ToUniversalTime() : nameValues[i + 1];
+                cmd.Parameters.AddWithValue((string)nameValues[i], value ?? DBNull.Value);
+            }
             return cmd;
         }
 
@@ -66,9 +66,14 @@ namespace AgentCore
             return Query(connection, sql, read, parameters.SelectMany(p => new[] { p.Key, p.Value }).ToArray());
         }
 
+        /// <summary>
+        /// Даты читаются как локальное время
+        /// </summary>
         private static T Get<T>(NpgsqlDataReader reader, string column)
         {
             var value = reader[column];
+            if (value is DateTime date)
+                value = date.ToLocalTime();
             return value is DBNull ? default(T) : (T)value;
         }
 

@@ -304,6 +304,31 @@ namespace AgentTests
         }
 
         [Fact]
+        public void Dates_KeepTheirInstant_InADatabaseOfAnotherTimeZone()
+        {
+            // часовой пояс БД позади пояса процесса: граница периода, прочитанная сервером как своё время, сместилась бы позже
+            DbWorker.ExecuteScript("DO $$ BEGIN EXECUTE format('ALTER DATABASE %I SET timezone TO ''America/Caracas''', current_database()); END $$", false, out var result);
+            Assert.True(result.IsOk, result.ToString());
+            Npgsql.NpgsqlConnection.ClearAllPools();
+
+            var created = new DateTime(2026, 12, 10, 10, 0, 0, DateTimeKind.Utc);
+            var msg = Msg("inbox", "Zadacha_1", created);
+            var afterMidnight = Msg("inbox", "Zadacha_2", DateTime.Today.AddMinutes(1));
+            DbWorker.SaveMessage(msg, ref result);
+            DbWorker.SaveMessage(afterMidnight, ref result);
+            Assert.Equal(created, DbWorker.GetMessagesList(new MessagesSqlFilter { MsgIds = msg.DbId.ToString() }, false, out result).Single().CreationDate);
+            var today = new MessagesSqlFilter { NodeId = "MainNode", DateFrom = DateTime.Today };
+            Assert.Equal(afterMidnight.Id, Assert.Single(DbWorker.GetMessagesList(today, false, out result)).Id);
+            DbWorker.DeleteMessages(new Messages2Delete { NodeId = "MainNode", Inbox = true, DateFrom = DateTime.Today }, false, ref result);
+            Assert.Equal(msg.Id, Assert.Single(DbWorker.GetMessagesList(new MessagesSqlFilter(), false, out result)).Id);
+
+            var now = DateTime.Now;
+            DbWorker.SavePortalConfig(new PortalConfig { NodeId = "MainNode", Url = "http://127.0.0.1/back/rapi2" }, ref result);
+            DbWorker.SaveLastRecvTime(new PortalConfig { NodeId = "MainNode", LastRecvTime = now }, out result);
+            Assert.Equal(now, DbWorker.GetNodesList("MainNode", out result).Single().LastRecvTime.Value, TimeSpan.FromMilliseconds(1));
+        }
+
+        [Fact]
         public void Rules_ActiveByPriority_FitTaskAndSubject_RuleEvents()
         {
             var copy = new MessageRule { NodeId = "MainNode", Name = "copy", Priority = 2 };
