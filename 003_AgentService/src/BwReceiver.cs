@@ -129,9 +129,10 @@ namespace AgentService
                     return;
                 }
 
-                // The filter is given the last successful receive time so the portal returns only
-                // messages newer than the previous cycle.
-                messageFilter.LastRecvDateTime = node.Config.LastRecvTime;
+                // The filter keeps the start of its own last successful run (a node's periodic
+                // filter starts from the node's stored receive time), so the portal returns only
+                // messages newer than that filter's previous cycle.
+                var recvStarted = DateTime.Now;
                 var messages = node.Portal.GetMessages(messageFilter, out result);
 
                 if (!result.IsOk)
@@ -145,6 +146,7 @@ namespace AgentService
                 // The receive time is advanced only after a successful fetch, so a failed request
                 // is retried from the same point next cycle.
                 node.Config.LastRecvTime = DateTime.Now;
+                messageFilter.LastRecvDateTime = recvStarted;
                 DbWorker.SaveLastRecvTime(node.Config, out _);
 
                 foreach (var message in messages)
@@ -254,9 +256,10 @@ namespace AgentService
                         }
 
                         string loggedMessage = string.Empty;
-                        // Once the message is past the receipt-check depth, this task stops
-                        // repeating; otherwise a one-off task is turned into a periodic one.
-                        if (!message.NeedCheckReceipt(node.Config.ReceiptCheckDepthHours))
+                        // Once the message is past the receipt-check depth, the check of this one
+                        // message stops repeating; otherwise a one-off task is turned into a
+                        // periodic one. A node's periodic receive keeps its period.
+                        if (messageFilter.IsSingleMessage && !message.NeedCheckReceipt(node.Config.ReceiptCheckDepthHours))
                         {
                             task2do.SetNoPeriod();
                             loggedMessage = $"прекращена проверка статуса для сообщения { message.TaskIdStr }";

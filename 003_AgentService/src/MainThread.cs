@@ -104,10 +104,18 @@ namespace AgentService
                 UpdateCheckup(node.NodeId, out var result);
                 if (!result.IsOk)
                     LogError(false, $"ошибка чтения фильтров приема {node}: {result}");
-                Queue(new RctTask(BwType.Receiver, node.NodeId, now, QuotaPeriodSeconds, new PereodicJob(CheckType.Quota)));
-                Queue(new RctTask(BwType.Receiver, node.NodeId, now, DictionaryPeriodSeconds, new PereodicJob(CheckType.Dictionary)));
+                QueueNodeJobs(node.NodeId);
             }
             LogInfo($"запущены рабочие потоки: {workers.Count}, конфигураций: {AgentService.Nodes.Count()}");
+        }
+
+        /// <summary>
+        /// Периодические проверки квоты и справочников узла
+        /// </summary>
+        private void QueueNodeJobs(string nodeId)
+        {
+            Queue(new RctTask(BwType.Receiver, nodeId, DateTime.Now, QuotaPeriodSeconds, new PereodicJob(CheckType.Quota)));
+            Queue(new RctTask(BwType.Receiver, nodeId, DateTime.Now, DictionaryPeriodSeconds, new PereodicJob(CheckType.Dictionary)));
         }
 
         /// <summary>
@@ -175,7 +183,8 @@ namespace AgentService
         }
 
         /// <summary>
-        /// Перечитывание конфигурации узла из БД; задачи удаленного узла отменяются
+        /// Перечитывание конфигурации узла из БД; новый узел получает проверки квоты и справочников,
+        /// задачи удаленного узла отменяются
         /// </summary>
         public void UpdatePortalConfig(string nodeId, bool force, out Result result)
         {
@@ -186,6 +195,8 @@ namespace AgentService
             var node = AgentService.GetNode(nodeId);
             if (force || config == null || node == null || config.IsDifferent(node.Config))
                 AgentService.UpdateNode(nodeId, config);
+            if (node == null && config != null)
+                QueueNodeJobs(nodeId);
             CancelNoNodeTasks();
             foreach (var worker in workers.Values)
                 worker.CancelNoNodeTasks();
@@ -214,7 +225,8 @@ namespace AgentService
                     {
                         Task = task,
                         Type = node.Config.ReceiveOutBox ? MessageType.Everything : MessageType.Inbox,
-                        CheckReceipt = node.Config.ReceiveOutBox
+                        CheckReceipt = node.Config.ReceiveOutBox,
+                        LastRecvDateTime = node.Config.LastRecvTime
                     })).ToList();
                 tasks2Add.ForEach(Queue);
                 receiveTasks[nodeId] = tasks2Add;

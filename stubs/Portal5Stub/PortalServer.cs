@@ -82,6 +82,7 @@ namespace Portal5Stub
         private readonly StubOptions options;
         private readonly HttpListener listener = new HttpListener();
         private readonly List<StubMessage> messages = new List<StubMessage>();
+        private readonly HashSet<string> inboxDirs = new HashSet<string>();
         private readonly JsonSerializerSettings json = new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Utc };
         private Thread thread;
 
@@ -92,10 +93,18 @@ namespace Portal5Stub
         {
             this.options = options;
             Directory.CreateDirectory(options.DataFolder);
-            if (options.InboxFolder != null)
-                foreach (var dir in Directory.GetDirectories(options.InboxFolder).OrderBy(d => d))
-                    messages.Add(ReadInboxMessage(dir));
+            ReadInbox();
             listener.Prefixes.Add($"http://127.0.0.1:{options.Port}/");
+        }
+
+        /// <summary>
+        /// Новые папки входящих (и добавленные во время работы) - новые сообщения
+        /// </summary>
+        private void ReadInbox()
+        {
+            if (options.InboxFolder != null)
+                foreach (var dir in Directory.GetDirectories(options.InboxFolder).OrderBy(d => d).Where(inboxDirs.Add))
+                    messages.Add(ReadInboxMessage(dir));
         }
 
         /// <summary>
@@ -147,7 +156,11 @@ namespace Portal5Stub
                 catch (Exception) { return; }
                 try
                 {
-                    lock (messages) Handle(ctx.Request, ctx.Response);
+                    lock (messages)
+                    {
+                        ReadInbox();
+                        Handle(ctx.Request, ctx.Response);
+                    }
                 }
                 catch (Exception e)
                 {

@@ -34,14 +34,19 @@ namespace AgentTests
             Server.Start();
         }
 
+        /// <summary>
+        /// Папка сообщения собирается отдельно и переносится во входящие целиком: заглушка читает новые папки на каждом запросе
+        /// </summary>
         public void AddInboxMessage(string id, string task, DateTime created, params (string name, string text)[] files)
         {
-            var dir = Path.Combine(Folder, "inbox", id);
+            var dir = Path.Combine(Folder, "new", id);
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "message.json"),
                 $"{{\"TaskName\":\"{task}\",\"Title\":\"Сообщение {task}\",\"CreationDate\":\"{created:yyyy-MM-ddTHH:mm:ssZ}\"}}");
             foreach (var (name, text) in files)
                 File.WriteAllText(Path.Combine(dir, name), text);
+            Directory.CreateDirectory(Path.Combine(Folder, "inbox"));
+            Directory.Move(dir, Path.Combine(Folder, "inbox", id));
         }
 
         public PortalConfig Config(string password = "password") => new PortalConfig

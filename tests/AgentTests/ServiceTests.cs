@@ -12,7 +12,7 @@ namespace AgentTests
     /// Сервис, запущенный как в Test.TestService: db.cfg в рабочей папке, новая БД, заглушка Portal5 с входящими,
     /// конфигурация MainNode и правило для Zadacha_1 с действиями Save и SavePath
     /// </summary>
-    public sealed class RunningService : IDisposable
+    public class RunningService : IDisposable
     {
         public readonly TestDatabase Db = new TestDatabase();
         public readonly PortalStub Stub = new PortalStub(3, 100);
@@ -20,13 +20,21 @@ namespace AgentTests
         public readonly MainThread Main;
         private readonly string savedDbCfg;
 
-        public RunningService()
+        public RunningService() : this(null)
+        {
+        }
+
+        /// <summary>
+        /// prepare - изменения конфигурации MainNode и данных до запуска
+        /// </summary>
+        protected RunningService(Action<RunningService, PortalConfig> prepare)
         {
             CopyFolder = Path.Combine(Stub.Folder, "copy");
             savedDbCfg = BackupDbCfg();
             Db.Config.SaveConfig(ServiceConfig.DbConfigFileName);
             var config = Stub.Config();
             config.ReceivePeriodMinutes = 1;
+            prepare?.Invoke(this, config);
             Result result = null;
             DbWorker.SavePortalConfig(config, ref result);
             var rule = new MessageRule { NodeId = "MainNode", Name = "Отчеты", Priority = 1 };
@@ -78,6 +86,9 @@ namespace AgentTests
 
         public bool HasEvent(string text) => DbWorker.GetEventsList(new EventsSqlFilter { InfoFilter = text }, out _).Count > 0;
 
+        public static Message Stored(string id) =>
+            DbWorker.GetMessagesList(new MessagesSqlFilter { NodeId = "MainNode" }, true, out _).FirstOrDefault(m => m.Id == id);
+
         public void Dispose()
         {
             Main.AddTask(new RctTask(BwType.Main, null, MainThreadTask.Stop), false);
@@ -98,8 +109,7 @@ namespace AgentTests
             RunningService.WaitFor(() => service.HasEvent("цикл получения сообщений"));
         }
 
-        private Message Stored(string id) =>
-            DbWorker.GetMessagesList(new MessagesSqlFilter { NodeId = "MainNode" }, true, out _).FirstOrDefault(m => m.Id == id);
+        private static Message Stored(string id) => RunningService.Stored(id);
 
         [Fact]
         public void Start_ReadsConfig_LoadsNodes_KeepsLiveTs()
@@ -226,6 +236,76 @@ namespace AgentTests
             DbWorker.SaveCheckupFilter(new CheckupFilter { NodeId = "MainNode", Zadacha = "Zadacha_3" }, out _);
             Assert.Equal(RequestState.Ok, service.RunRequest(RequestType.UpdateFilters, null).State);
             RunningService.WaitFor(() => service.HasEvent("задача=Zadacha_3"));
+        }
+    }
+
+    /// <summary>
+    /// Прием исходящих с глубиной проверки статусов 0 ч, фильтры приема Zadacha_1 и Zadacha_3 и отправленное до запуска сообщение Zadacha_1
+    /// </summary>
+    public sealed class ScheduleService : RunningService
+    {
+        public ScheduleService() : base((service, config) =>
+        {
+            config.ReceiveOutBox = true;
+            config.ReceiptCheckDepthHours = 0;
+            foreach (var task in new[] { "Zadacha_1", "Zadacha_3" })
+                DbWorker.SaveCheckupFilter(new CheckupFilter { NodeId = "MainNode", Zadacha = task }, out _);
+            var file = Path.Combine(service.Stub.Folder, "answer.xml");
+            File.WriteAllText(file, "<answer/>");
+            var client = new AgentHttpClient.PortalHttpClient();
+            client.SetPortalConfig(config);
+            client.SendMessage(new Message2Send { TaskName = "Zadacha_1", Title = "Ответ", FilePaths = new[] { file } }, out var result);
+            Assert.True(result.IsOk, result.ToString());
+        })
+        {
+        }
+    }
+
+    public class ServiceScheduleTests : IClassFixture<ScheduleService>
+    {
+        private readonly ScheduleService service;
+
+        public ServiceScheduleTests(ScheduleService service)
+        {
+            this.service = service;
+        }
+
+        [Fact]
+        public void PeriodicReceive_EachCheckupFilter_AsksFromItsOwnLastRun()
+        {
+            var inbox = service.Stub.Server.Messages.Where(m => m.Type == "inbox" && m.TaskName != "Zadacha_2").ToList();
+            RunningService.WaitFor(() => inbox.All(m => RunningService.Stored(m.Id) != null));
+            var added = new[] { Guid.NewGuid().ToString(), Guid.NewGuid().ToString() };
+            service.Stub.AddInboxMessage(added[0], "Zadacha_1", DateTime.UtcNow);
+            service.Stub.AddInboxMessage(added[1], "Zadacha_3", DateTime.UtcNow);
+            RunningService.WaitFor(() => added.All(id => RunningService.Stored(id) != null), 100);
+        }
+
+        [Fact]
+        public void PeriodicReceive_OutboxPastCheckDepth_LoadsReceipt_AndKeepsPeriod()
+        {
+            var sent = service.Stub.Server.Messages.Single(m => m.Type == "outbox");
+            RunningService.WaitFor(() => RunningService.Stored(sent.Id)?.Receipts.SingleOrDefault()?.FilesLoaded == 1);
+            Assert.Single(Directory.GetFiles(Path.Combine(service.Node.SentFolder, sent.Id), "receipt.xml", SearchOption.AllDirectories));
+            RunningService.WaitFor(() => DbWorker.GetEventsList(new EventsSqlFilter { InfoFilter = "задача=Zadacha_1), получено" }, out _).Count >= 2, 100);
+        }
+
+        [Fact]
+        public void UpdateConfig_AddedNode_GetsQuotaAndDictionaryJobsOnce()
+        {
+            var config = service.Stub.Config();
+            config.NodeId = "SecondNode";
+            config.ReceiveActive = false;
+            Result result = null;
+            DbWorker.SavePortalConfig(config, ref result);
+            service.Main.AddTask(new RctTask(BwType.TaskMonitor, null, RequestState.New), false);
+            RunningService.WaitFor(() => DbWorker.GetQuotaInfo("SecondNode", out _) != null && DbWorker.GetDictionaryInfo("SecondNode", "banks", ref result) != null);
+
+            DbWorker.SavePortalConfig(config, ref result);
+            service.Main.AddTask(new RctTask(BwType.TaskMonitor, null, RequestState.New), false);
+            RunningService.WaitFor(() => DbWorker.GetRequests(RequestState.Ok, "SecondNode", out _).Count == 2);
+            Thread.Sleep(3000);
+            Assert.Single(DbWorker.GetEventsList(new EventsSqlFilter { NodeId = "SecondNode", InfoFilter = "Проверка актуальности справочников" }, out _));
         }
     }
 
