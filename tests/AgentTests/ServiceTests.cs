@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -188,7 +189,8 @@ namespace AgentTests
             RunningService.WaitFor(() => File.Exists(Path.Combine(service.Node.InFolder, load.Id, "report1.xml")));
 
             var check = service.Stub.Server.Messages.First(m => m.TaskName == "Zadacha_1");
-            DbWorker.ExecuteScript("DELETE FROM tr_msg_in WHERE guid = '" + check.Id + "'", false, out _);
+            DbWorker.DeleteMessages(new List<Message> { Stored(check.Id) }, false, false, out _);
+            Assert.Null(Stored(check.Id));
             Assert.Equal(RequestState.Ok, service.RunRequest(RequestType.ApplyRules, check.Id).State);
             RunningService.WaitFor(() => Stored(check.Id)?.RuleId != null);
 
@@ -323,8 +325,10 @@ namespace AgentTests
                 {
                     db.Config.SaveConfig(ServiceConfig.DbConfigFileName);
                     DbWorker.ExecuteScript("UPDATE tr_parameters SET value = '1' WHERE name = 'db_version'", false, out _);
+                    var log = Path.Combine(ServiceConfig.WorkFolder, "logs", "service.log");
+                    var earlierLines = File.ReadAllLines(log).Length;
                     Assert.False(ServiceConfig.ReadConfig());
-                    Assert.Contains("Версия БД '1'", File.ReadAllText(Path.Combine(ServiceConfig.WorkFolder, "logs", "service.log")));
+                    Assert.Contains("Версия БД '1'", string.Join("\n", File.ReadAllLines(log).Skip(earlierLines)));
                 }
             }
             finally
@@ -341,6 +345,7 @@ namespace AgentTests
                 RunningService.WaitFor(() => service.HasEvent("цикл получения сообщений"));
                 foreach (var tsk in Directory.GetFiles(ServiceConfig.WorkFolder, "*.tsk"))
                     File.Delete(tsk);
+                MainThread.IsFinished.Reset();
                 service.Main.AddTask(new RctTask(BwType.Main, null, MainThreadTask.Stop), false);
                 RunningService.WaitFor(() => !service.Main.HasCancellationPending(), 90);
                 Assert.True(MainThread.IsFinished.WaitOne(0));
