@@ -499,9 +499,7 @@ namespace AgentHttpClient
                     using (System.IO.FileStream fileStream = System.IO.File.OpenRead(fileOut.FilePath))
                     {
                         int length;
-                        // The offset is an int, so the byte count it can track is limited to int
-                        // range.
-                        int offset = 0;
+                        long offset = 0;
                         var fileBuffer = new byte[ChunkSize];
                         // A zero-length file produces no PUT requests at all.
                         while ((length = fileStream.Read(fileBuffer, 0, fileBuffer.Length)) > 0)
@@ -899,8 +897,9 @@ namespace AgentHttpClient
             var baseFull = System.IO.Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
             // A trailing separator is added so that a sibling such as "abc2" does not pass the
             // check for folder "abc". The comparison ignores case, matching Windows paths.
+            // The path already holds the folder, so it is resolved as it will be opened.
             var prefix = baseFull.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? baseFull : baseFull + System.IO.Path.DirectorySeparatorChar;
-            var full = System.IO.Path.GetFullPath(System.IO.Path.Combine(baseFull, path));
+            var full = System.IO.Path.GetFullPath(path);
             if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 throw new RctException(ErrorCode.GetMessageError, "Недопустимое имя файла '" + path + "'");
@@ -1156,6 +1155,7 @@ namespace AgentHttpClient
             // client. A second 401 is returned to the caller, whose CheckStatusCode then sets the
             // flag.
             AnLogger.Debug(string.Format("Ошибка запроса {0}:\n{1}.\nСброс соединения", url, response));
+            response.Dispose();
             httpClientMain = CancelHttpClient(httpClientMain);
             return HttpClientInstance().GetAsync(url, option).Result;
         }
@@ -1178,6 +1178,7 @@ namespace AgentHttpClient
             }
 
             AnLogger.Debug(string.Format("Ошибка запроса {0}:\n{1}.\nСброс соединения", url, returnm));
+            returnm.Dispose();
             httpClientMain = CancelHttpClient(httpClientMain);
             return HttpClientInstance().DeleteAsync(url).Result;
         }
