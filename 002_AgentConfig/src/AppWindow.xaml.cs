@@ -138,7 +138,7 @@ namespace AgentConfig
             if (!res.IsOk)
             {
               AnLogger.Error(false, "Ошибка удаления конфигурации: " + res.GetMessages());
-              ShowError("Ошибка удаления конфигурации", res.GetMessages());
+              ShowError(res.GetMessages(), "Ошибка удаления конфигурации");
               break;
             }
           }
@@ -154,7 +154,7 @@ namespace AgentConfig
           if (node.Config.NodeId.Equals(nodeId))
           {
             ComboBoxNodes.SelectedItem = item;
-            ActivePNode = node;
+            ActivePNode = ComboBoxNodes.SelectedItem as PNode; // остаётся прежним, если выбор отменён
             return true;
           }
 
@@ -291,11 +291,17 @@ namespace AgentConfig
     }
 
     /// <summary>
-    /// Requires ActivePNode to be set. The label turns red when free space is below 10 or the data
-    /// is more than a day old.
+    /// Without an active node there is no data to show. The label turns red when free space is
+    /// below 10 or the data is more than a day old.
     /// </summary>
     private void UpdateQuotaInfo()
     {
+      if (ActivePNode?.Config == null)
+      {
+        QuotaPanel.Content = "Нет данных";
+        return;
+      }
+
       var q = DbWorker.GetQuotaInfo(ActivePNode.Config.NodeId, out var res);
       if (!res.IsOk)
       {
@@ -369,16 +375,16 @@ namespace AgentConfig
     private void ComboBoxNodes_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
       AddToTextEventsLog("ComboBoxNodes: " + ComboBoxNodes.SelectedItem);
-      // Leaving is checked before the new node is identified, so a refused change always puts the
-      // old node back.
+      // Leaving is checked only for a change to another node, so clearing the list or selecting
+      // the same node again asks nothing; a refused change puts the old node back.
+      if (!(ComboBoxNodes.SelectedItem is PNode node) || node.Equals(ActivePNode))
+        return;
+
       if (ActivePNode != null && CantLeavePanel()) // если не подтверждён выход, то вернёмся к предыдущей ноде
       {
         ReturnBack();
         return;
       }
-
-      if (!(ComboBoxNodes.SelectedItem is PNode node) || node.Equals(ActivePNode))
-        return;
 
       PrevActiveNode = ActivePNode;
       ActivePNode = node;

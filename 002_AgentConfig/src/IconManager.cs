@@ -50,8 +50,11 @@ namespace AgentConfig
       Imaging.CreateBitmapSourceFromHIcon(icon.Handle, new Int32Rect(0, 0, icon.Width, icon.Height),
         BitmapSizeOptions.FromEmptyOptions());
 
-    public static BitmapSource GetBitmapFromFile(string fileName, System.Drawing.Icon overwise) =>
-      GetBitmapForIcon(System.Drawing.Icon.ExtractAssociatedIcon(fileName) ?? overwise);
+    public static BitmapSource GetBitmapFromFile(string fileName, System.Drawing.Icon overwise)
+    {
+      using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(fileName))
+        return GetBitmapForIcon(icon ?? overwise);
+    }
 
     public static class IconReader
     {
@@ -102,7 +105,7 @@ namespace AgentConfig
 
     private static class Shell32
     {
-      private const int MaxPath = 256;
+      private const int MaxPath = 260;
 
       [DllImport("Shell32.dll")]  // Retrieves information about an object in the file system.
       // https://msdn.microsoft.com/en-us/library/windows/desktop/bb762179(v=vs.85).aspx

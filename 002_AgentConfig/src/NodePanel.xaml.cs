@@ -29,10 +29,12 @@ namespace AgentConfig
 
         private void Clear()
         {
+            settingData = true;
             foreach (TextBox tb in this.FindVisualChildren<TextBox>())
                 tb.Text = "";
             foreach (CheckBox cb in this.FindVisualChildren<CheckBox>())
                 cb.IsChecked = false;
+            settingData = false;
         }
 
         /// <summary>
@@ -109,11 +111,11 @@ namespace AgentConfig
             res.SendActive = SendActive.IsChecked == true;
             res.ReceiveActive = ReceiveActive.IsChecked == true;
             res.QuotaCheck = CheckQuota.IsChecked == true;
-            res.ReceivePeriodMinutes = int.Parse(ReceivePeriodMinutes.Text);
+            // An empty or non-numeric field counts as 0; a zero period is refused on save.
+            res.ReceivePeriodMinutes = int.TryParse(ReceivePeriodMinutes.Text, out var minutes) ? minutes : 0;
             // The field holds days while the stored value is in hours, so the entry is multiplied
-            // by 24; for example, 3 days becomes 72 hours. The field expects an integer, and
-            // int.Parse throws on empty or non-numeric text.
-            res.ReceiptCheckDepthHours = int.Parse(ReceiptCheckDepthHours.Text) * 24;
+            // by 24; for example, 3 days becomes 72 hours.
+            res.ReceiptCheckDepthHours = (int.TryParse(ReceiptCheckDepthHours.Text, out var days) ? days : 0) * 24;
             res.DictonariesUpdate = UpdateDictonaries.IsChecked == true;
             res.DictonariesList = DictonariesList.Text.Trim();
             res.UseProxy = UseProxy.IsChecked == true;

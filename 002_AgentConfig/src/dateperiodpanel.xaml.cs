@@ -52,7 +52,7 @@ namespace AgentConfig
             }
 
             if (period.MinDateTime.HasValue && period.MaxDateTime.HasValue &&
-                AgentCore.Utils.CompareDates(period.MinDateTime, period.MaxDateTime) > 0)
+                AgentCore.Utils.CompareDates(period.MinDateTime, period.MaxDateTime) >= 0)
             {
                 message = "конец периода не может быть раньше начала";
                 return false;

@@ -75,8 +75,7 @@ namespace AgentConfig
             messageRule.NodeId = AppWindow.PConfig?.NodeId;
 
             messageRule.Name = TextBoxName.Text;
-            // Throws on an empty or out-of-range value. Validate checks for empty text first, but
-            // a number too large for int still throws here.
+            // Throws on an empty or out-of-range value; Validate checks both first.
             messageRule.Priority = int.Parse(TextBoxPriority.Text);
             messageRule.IsActive = CheckBoxActive.IsChecked == true;
 
@@ -115,7 +114,7 @@ namespace AgentConfig
                     System.StringSplitOptions.RemoveEmptyEntries);
             foreach (string path in paths)
             {
-                if (sb.Length > 0)
+                if (sb.Length > 0 && !string.IsNullOrWhiteSpace(path))
                     sb.Append(";");
                 if (!string.IsNullOrWhiteSpace(path))
                     sb.Append(path);
@@ -131,6 +130,8 @@ namespace AgentConfig
             {
                 Utils.CheckParamEmpty(TextBoxName.Text, "Не задано имя");
                 Utils.CheckParamEmpty(TextBoxPriority.Text, "Не задан приоритет (число от 0)");
+                if (!int.TryParse(TextBoxPriority.Text, out _))
+                    throw new RctException(ErrorCode.Validation, "Неверный приоритет (число от 0)");
                 // At least one action is required: either a path or the Save box.
                 if (string.IsNullOrEmpty(GetSavePathString()) && CheckBoxSave.IsChecked != true)
                     throw new RctException(ErrorCode.NoData, "Не заданы действия", "Необходимо задать хотя бы одно действие");
