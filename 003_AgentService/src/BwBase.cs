@@ -16,8 +16,8 @@ namespace AgentService
     public abstract class BwBase : BackgroundWorker
     {
         /// <summary>
-        /// This list is reached from other threads through AddTask and CancelNoNodeTasks; volatile
-        /// covers only the reference, not Add and Remove on the list.
+        /// This list is reached from other threads through AddTask and CancelNoNodeTasks, so every
+        /// access to it holds a lock on the list.
         /// </summary>
         private volatile List<RctTask> tasksActual = new List<RctTask>();
         private readonly MainThread mainThread;
@@ -64,7 +64,9 @@ namespace AgentService
                 {
                     // A snapshot is taken so that removing tasks while running them does not
                     // change the list being enumerated.
-                    var tasks = tasksActual.FindAll(delegate (RctTask rctTask) { return rctTask.Time2Work; });
+                    List<RctTask> tasks;
+                    lock (tasksActual)
+                        tasks = tasksActual.FindAll(delegate (RctTask rctTask) { return rctTask.Time2Work; });
                     foreach (var task in tasks.OrderBy((RctTask task) => task.TimeExpected))
                     {
                         // The task is removed before it runs, so a failing or slow task is not
@@ -118,23 +120,27 @@ namespace AgentService
             {
                 // With checkSame set, a task equal by IsSame to a queued one is dropped rather
                 // than queued twice.
-                var existingTask = checkSame ? tasksActual.Find(e => e.IsSame(task)) : null;
-                if (existingTask == null)
+                lock (tasksActual)
                 {
-                    LogDebug($"{(task.Repeated ? "повторно " : "")}добавлена задача {task}");
-                    tasksActual.Add(task);
+                    var existingTask = checkSame ? tasksActual.Find(e => e.IsSame(task)) : null;
+                    if (existingTask == null)
+                    {
+                        LogDebug($"{(task.Repeated ? "повторно " : "")}добавлена задача {task}");
+                        tasksActual.Add(task);
+                    }
+                    else
+                        LogDebug($"уже есть задача {task}, пропускаем");
                 }
-                else
-                    LogDebug($"уже есть задача {task}, пропускаем");
             }
             else if (BwType.Main.Equals(task.WorkerType))
-                AddTask2Main(task);
+                AddTask2Main(task, checkSame);
             else
                 throw new NotSupportedException();
         }
         private void RemoveTask(RctTask task)
         {
-            tasksActual.Remove(task);
+            lock (tasksActual)
+                tasksActual.Remove(task);
         }
 
         private void SaveTasks()
@@ -146,14 +152,17 @@ namespace AgentService
                 string fname = Path.Combine(ServiceConfig.WorkFolder, WorkerName + ".tsk");
                 if (File.Exists(fname))
                     File.Delete(fname);
-                if (tasksActual.Count <= 0)
+                List<RctTask> tasks;
+                lock (tasksActual)
+                    tasks = tasksActual.ToList();
+                if (tasks.Count <= 0)
                     return;
                 using (FileStream fs = File.OpenWrite(fname))
                 {
                     // The encoder is built with its byte-order-mark flag set, but GetBytes itself
                     // never emits a mark.
                     UTF8Encoding encoder = new UTF8Encoding(true);
-                    foreach (RctTask task in tasksActual)
+                    foreach (RctTask task in tasks)
                     {
                         var tt = encoder.GetBytes(task + Environment.NewLine);
                         fs.Write(tt, 0, tt.Length);
@@ -314,11 +323,12 @@ namespace AgentService
         /// </summary>
         public void CancelNoNodeTasks()
         {
-            foreach (var task in tasksActual.Where(task => task.HasNode && AgentService.GetNode(task.NodeId) == null))
-            {
-                task.IsActive = false;
-                LogInfo($"Задача {task} отменена из-за отсутсвия конфигурации {task.NodeId}");
-            }
+            lock (tasksActual)
+                foreach (var task in tasksActual.Where(task => task.HasNode && AgentService.GetNode(task.NodeId) == null))
+                {
+                    task.IsActive = false;
+                    LogInfo($"Задача {task} отменена из-за отсутсвия конфигурации {task.NodeId}");
+                }
         }
     }
 }

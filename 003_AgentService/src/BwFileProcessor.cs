@@ -43,8 +43,9 @@ namespace AgentService
                             var suitables = 0;
                             var saved = 0;
                             // rules is loaded only when there are messages to process; a
-                            // rule-loading error in result is overwritten by the first message.
+                            // rule-loading error ends the task with that error.
                             var rules = DbWorker.GetMsgRules(node.NodeId, ref result, true);
+                            if (!result.IsOk) break;
                             foreach (var msg in msgs)
                             {
                                 // Messages are linked to the request that raised the event so that
@@ -163,7 +164,7 @@ namespace AgentService
                         if (string.IsNullOrEmpty(request.LocalGuid)) request.LocalGuid = Guid.NewGuid().ToString();
                         request.EnvelopeFileName = reqFile.Name;
                         // The envelope is moved before the request is saved; if the save then
-                        // fails, the catch looks for it at its old path.
+                        // fails, it is moved back, so the catch finds it at its old path.
                         if (!FileUtils.MoveFileToFolder(reqFile.FullName, node.SendingFolder, request.LocalGuid,
                                 out request.EnvelopePath, out _))
                             throw new RctException(ErrorCode.Error, $"Ошибка перемещения в папку отправки файла-конверта сообщения '{reqFile.Name}'");
@@ -175,7 +176,10 @@ namespace AgentService
                             Param = request
                         }, out result);
                         if (!result.IsOk)
+                        {
+                            FileUtils.MoveFileToFolder(request.EnvelopePath, reqFile.DirectoryName, reqFile.Name, out _, out _);
                             throw new RctException(result.Error,$"Ошибка создания задания на отправку: {result.GetMessages()}");
+                        }
                         LogInfo($"Создано задание на отправку: {request}");
                         counter2Do++;
                      }

@@ -116,11 +116,10 @@ namespace AgentService
 
             try
             {
-                if (messageFilter.IsFilterable)
+                if (messageFilter.IsFilterable || rules == null)
                 {
-                    // Rules are reloaded only for filterable requests; otherwise the list from an
-                    // earlier run on this worker is reused, and it stays null until a filterable
-                    // request has run once.
+                    // Rules are reloaded for filterable requests and on the first request of this
+                    // worker; otherwise the list from an earlier run on this worker is reused.
                     rules = DbWorker.GetMsgRules(node.NodeId, ref result, true);
                 }
 
@@ -142,12 +141,6 @@ namespace AgentService
                     DbWorker.SaveEvent(node.NodeId, msg, EventType.System, null, null, task2do.Resquest4Event, out _);
                     return;
                 }
-
-                // The receive time is advanced only after a successful fetch, so a failed request
-                // is retried from the same point next cycle.
-                node.Config.LastRecvTime = DateTime.Now;
-                messageFilter.LastRecvDateTime = recvStarted;
-                DbWorker.SaveLastRecvTime(node.Config, out _);
 
                 foreach (var message in messages)
                 {
@@ -325,6 +318,16 @@ namespace AgentService
                     }
                 }
 
+                // The receive time is advanced to the start of the fetch only after every message
+                // was processed, so a failed cycle and messages that arrived during the fetch are
+                // fetched again next cycle.
+                if (result.IsOk)
+                {
+                    node.Config.LastRecvTime = recvStarted;
+                    messageFilter.LastRecvDateTime = recvStarted;
+                    DbWorker.SaveLastRecvTime(node.Config, out _);
+                }
+
                 var infoMsg = $"цикл получения сообщений ({node.NodeId}:{messageFilter}), "
                     + $"получено {messages.Length}, "
                     + $"подходит для правил {matchedRules}, "
@@ -336,9 +339,9 @@ namespace AgentService
             }
             catch (Exception exp)
             {
-                // Any exception ends the cycle with an event but leaves result as it was, so the
-                // caller may still see success.
+                // Any exception ends the cycle with an event and an error result.
                 var msg = $"цикл получения сообщений ихз Portal5: { exp.Message }";
+                result = new Result { Error = ErrorCode.UnknownException, Message = msg };
                 LogError(false, msg, exp);
                 DbWorker.SaveEvent(node.NodeId, msg, EventType.System, null, null, task2do.Resquest4Event, out _);
             }

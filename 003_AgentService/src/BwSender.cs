@@ -93,6 +93,8 @@ namespace AgentService
         private void SendMessage(Node node, Message2Send message2Send, RctTask task2do, out Result result)
         {
             result = new Result();
+            // On a retry after the data was sent, the files were already moved.
+            var filesMoved = message2Send.DataSent;
             
             message2Send.CheckMessageBeforeSend(ref result);
 
@@ -130,10 +132,13 @@ namespace AgentService
 
                 // Files are moved to the sent folder before the message is saved, so the saved
                 // record carries the new file paths and loaded count.
-                SendOk(message2Send, node, out var ok);
-                if (!ok.IsOk)
+                if (!filesMoved)
                 {
-                    LogError(false, ok.GetMessages());
+                    SendOk(message2Send, node, out var ok);
+                    if (!ok.IsOk)
+                    {
+                        LogError(false, ok.GetMessages());
+                    }
                 }
 
                 DbWorker.SaveMessage(message2Send.message, ref result);

@@ -38,6 +38,7 @@ namespace AgentService
                 foreach (var request in requestList)
                 {
                     int okCountTr = 0;
+                    retRes = new Result();
                     LogInfo($"выполнение задания {request}");
                     switch (request.Type)
                     {
@@ -56,8 +57,7 @@ namespace AgentService
                         case RequestType.UpdateConfig:
                             // Portal settings are reloaded at most once per run. Later
                             // UpdateConfig requests in the same batch reuse the first success and
-                            // are just marked with the current retRes, without being moved to
-                            // Processing first.
+                            // are just marked Ok, without being moved to Processing first.
                             if (isConfigUpdated || UpdatePortalConfig(request, out retRes))
                             {
                                 isConfigUpdated = true;
@@ -117,8 +117,8 @@ namespace AgentService
                     // okCountTr is only ever 0 or 1, so every request counts once as either
                     // success or skip; a request can be both skipped and counted as an error.
                     skipCount += 1 - okCountTr;
-                    // retRes holds whatever the last call assigned; a skip that only logged a
-                    // warning still leaves an OK result and adds no error.
+                    // retRes holds this request's result; a skip that only logged a warning leaves
+                    // an OK result and adds no error.
                     if (!retRes.IsOk)
                     {
                         errCount++;

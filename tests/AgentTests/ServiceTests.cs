@@ -169,6 +169,35 @@ namespace AgentTests
         }
 
         [Fact]
+        public void DatabaseOutage_EnvelopeGoesToError_SentFilesKept_InboxFetchedAgain()
+        {
+            var node = service.Node;
+            DbWorker.ExecuteScript("ALTER TABLE tr_requests RENAME TO tr_requests_off", false, out _);
+            var late = Guid.NewGuid() + ".xml";
+            File.WriteAllText(Path.Combine(node.OutFolder, late), new Message2Send { TaskName = "Zadacha_138", FilePaths = new[] { "/none" } }.Serialize());
+            RunningService.WaitFor(() => File.Exists(Path.Combine(node.ErrorFolder, late + ".error")));
+            DbWorker.ExecuteScript("ALTER TABLE tr_requests_off RENAME TO tr_requests", false, out _);
+            Assert.True(File.Exists(Path.Combine(node.ErrorFolder, late)));
+
+            var file = Path.Combine(service.Stub.Folder, "outage.zip.enc");
+            File.WriteAllText(file, "data");
+            var cycles = DbWorker.GetEventsList(new EventsSqlFilter { InfoFilter = "цикл получения сообщений (MainNode" }, out _).Count;
+            DbWorker.ExecuteScript("ALTER TABLE tr_msg_in RENAME TO tr_msg_in_off", false, out _);
+            var inboxId = Guid.NewGuid().ToString();
+            service.Stub.AddInboxMessage(inboxId, "Zadacha_4", DateTime.UtcNow);
+            File.WriteAllText(Path.Combine(node.OutFolder, "outage.xml"), new Message2Send { TaskName = "Zadacha_138", FilePaths = new[] { file } }.Serialize());
+            RunningService.WaitFor(() => service.Stub.Server.Messages.Any(m => m.TaskName == "Zadacha_138") &&
+                DbWorker.GetEventsList(new EventsSqlFilter { InfoFilter = "цикл получения сообщений (MainNode" }, out _).Count > cycles, 100);
+            DbWorker.ExecuteScript("ALTER TABLE tr_msg_in_off RENAME TO tr_msg_in", false, out _);
+
+            RunningService.WaitFor(() => Stored(inboxId) != null, 100);
+            var sent = service.Stub.Server.Messages.Single(m => m.TaskName == "Zadacha_138");
+            RunningService.WaitFor(() => Stored(sent.Id) != null, 100);
+            Assert.Equal(1, Stored(sent.Id).FilesLoaded);
+            Assert.True(File.Exists(Path.Combine(node.SentFolder, sent.Id, "outage.zip.enc")));
+        }
+
+        [Fact]
         public void QuotaAndDictionaries_Stored_AlsoByRequest()
         {
             RunningService.WaitFor(() => DbWorker.GetQuotaInfo("MainNode", out _) != null);
