@@ -483,9 +483,9 @@ namespace AgentHttpClient
 
                     // The portal file record is given the local full path.
                     fileNew.NameFull = fileOut.FilePath;
-                    var fileInfo = new FileOutInfo(messageNew.Id, fileNew.Id);
-                    url = config.Url + "/messages/" + fileInfo.MsgId + "/files/" + fileInfo.FileId + "/createUploadSession";
-                    using (var response = httpClient.PostAsync(url, WrapObject(fileInfo)).Result)
+                    var fileOutInfo = new FileOutInfo(messageNew.Id, fileNew.Id);
+                    url = config.Url + "/messages/" + fileOutInfo.MsgId + "/files/" + fileOutInfo.FileId + "/createUploadSession";
+                    using (var response = httpClient.PostAsync(url, WrapObject(fileOutInfo)).Result)
                     {
                         CheckStatusCode("Ошибка начала загрузки файла '" + fInfo.Name + "'", response);
                         using (var contentTask = response.Content.ReadAsStringAsync())
@@ -1129,7 +1129,7 @@ namespace AgentHttpClient
 
         #region httpclient-templs
         /// <summary>
-        /// Выполнение запроса GET, если возникла ошибка - пробуем переустановить NetApplication и повторяем запрос (ошибка проходит)
+        /// Выполнение запроса GET, если возникла ошибка - пробуем переустановить HttpClient и повторяем запрос (ошибка проходит)
         /// </summary>
         /// <param name="requestUrl"></param>
         /// <param name="option"></param>
@@ -1161,24 +1161,24 @@ namespace AgentHttpClient
         }
 
         /// <summary>
-        /// Выполнение запроса DELETE, если возникла ошибка - пробуем переустановить NetApplication и повторяем запрос (ошибка проходит)
+        /// Выполнение запроса DELETE, если возникла ошибка - пробуем переустановить HttpClient и повторяем запрос (ошибка проходит)
         /// </summary>
         private HttpResponseMessage CallHttpClientDelete(string requestUrl)
         {
             var url = config.Url + requestUrl;
-            var returnm = HttpClientInstance().DeleteAsync(url).Result;
+            var response = HttpClientInstance().DeleteAsync(url).Result;
             if (config.HasUnathorized)
             {
-                return returnm;
+                return response;
             }
             // если получили 401, то перепроверяем еще раз - так как иногда возникает с чего-то!
-            if (!HttpStatusCode.Unauthorized.Equals(returnm.StatusCode))
+            if (!HttpStatusCode.Unauthorized.Equals(response.StatusCode))
             {
-                return returnm;
+                return response;
             }
 
-            AnLogger.Debug(string.Format("Ошибка запроса {0}:\n{1}.\nСброс соединения", url, returnm));
-            returnm.Dispose();
+            AnLogger.Debug(string.Format("Ошибка запроса {0}:\n{1}.\nСброс соединения", url, response));
+            response.Dispose();
             httpClientMain = CancelHttpClient(httpClientMain);
             return HttpClientInstance().DeleteAsync(url).Result;
         }

@@ -188,9 +188,9 @@ namespace AgentConfig {
 
                 // Databases older than version 2 must be upgraded, and only with the user's
                 // consent.
-                if (dbVersion < 2) {
+                if (dbVersion < DbUtil.DbVersion) {
                     
-                    var resUpdate = Current.Dispatcher.Invoke(() => AppWindow.ShowQuestion($"Версия БД '{dbVersion}' меньше требуемой '{2}'. Для продолжения работы необходимо обновить БД.", @"Версия БД меньше требуемой"));
+                    var resUpdate = Current.Dispatcher.Invoke(() => AppWindow.ShowQuestion($"Версия БД '{dbVersion}' меньше требуемой '{DbUtil.DbVersion}'. Для продолжения работы необходимо обновить БД.", @"Версия БД меньше требуемой"));
                     if (!resUpdate) {
                         errorMessage = $"Для продолжения работы необходимо обновить БД.";
                         return false;

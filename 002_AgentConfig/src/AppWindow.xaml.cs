@@ -1,4 +1,3 @@
-using AgentConfig;
 using AgentCore;
 using System;
 using System.Collections.Generic;

@@ -132,18 +132,18 @@ namespace AgentConfig
             if (!fromPanel.IsValidAndInfo())
                 return;
 
-            // Two results come back: cmd reports a database failure and res reports whether the
+            // Two results come back: dbResult reports a database failure and res reports whether the
             // config may be saved. The database failure is checked first.
-            Result res = DbWorker.CheckPortalConfigCanBeSaved(fromPanel, out Result cmd);
-            if (cmd.IsError("Ошибка сохранения конфигурации"))
+            Result res = DbWorker.CheckPortalConfigCanBeSaved(fromPanel, out Result dbResult);
+            if (dbResult.IsError("Ошибка сохранения конфигурации"))
                 return;
             if (res.IsError(fromPanel.IsNew
                     ? "Ошибка сохранения новой конфигурации"
                     : "Ошибка сохранения конфигурации"))
                 return;
 
-            DbWorker.SavePortalConfig(fromPanel, ref cmd); // Сохранение конфигурации, проверка на ошибки выполнена выше
-            if (cmd.IsError("Ошибка сохранения конфигурации"))
+            DbWorker.SavePortalConfig(fromPanel, ref dbResult); // Сохранение конфигурации, проверка на ошибки выполнена выше
+            if (dbResult.IsError("Ошибка сохранения конфигурации"))
                 return;
 
             dataChanged = false;
@@ -170,8 +170,8 @@ namespace AgentConfig
                 return;
             // Only a node that already exists reaches here, because new nodes return above without
             // touching the database.
-            DbWorker.DeletePortalConfig(currentNode.NodeId, out Result cmd);
-            if (cmd.IsOk)
+            DbWorker.DeletePortalConfig(currentNode.NodeId, out Result dbResult);
+            if (dbResult.IsOk)
             {
                 AppWindow.ShowMessage($"Конфигурация '{currentNode}' успешно удалена", "Удаление конфигурации");
                 dataChanged = false; // чтобы Уйти без подтверждения
@@ -179,7 +179,7 @@ namespace AgentConfig
             }
             else
             {
-                AppWindow.ShowError(cmd.GetMessages(), "Ошибка удаления конфигурации");
+                AppWindow.ShowError(dbResult.GetMessages(), "Ошибка удаления конфигурации");
             }
         }
 
@@ -194,10 +194,10 @@ namespace AgentConfig
             // The list text is only checked for being non-blank and is not put in the request. The
             // node id comes from AppWindow.PConfig rather than currentNode, and it is null when no
             // config is loaded.
-            DbWorker.SaveRequest(new Request {State = RequestState.New, Type = RequestType.Dictonaries, NodeId = AppWindow.PConfig?.NodeId}, out Result cmd);
-            if (!cmd.IsOk)
+            DbWorker.SaveRequest(new Request {State = RequestState.New, Type = RequestType.Dictonaries, NodeId = AppWindow.PConfig?.NodeId}, out Result dbResult);
+            if (!dbResult.IsOk)
             {
-                AppWindow.ShowError(cmd.Message, "Ошибка сохранения запроса на обновление справочников");
+                AppWindow.ShowError(dbResult.Message, "Ошибка сохранения запроса на обновление справочников");
                 return;
             }
             AppWindow.ShowMessage("Запрос на обновление справочников успешно создан.\r\nПроконтролировать результат выполнения можно в журнале.", "Сохранение запроса");

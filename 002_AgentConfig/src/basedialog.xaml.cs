@@ -37,7 +37,7 @@ namespace AgentConfig
         {
             if (userControl is IUserDataControl dataControl)
             {
-                userDataControl = dataControl as IUserDataControl;
+                userDataControl = dataControl;
                 ContentPanel.Children.Clear();
                 ContentPanel.Children.Add(userControl);
             }

@@ -55,7 +55,7 @@ namespace AgentConfig
             }
             catch (RctException e)
             {
-                message = (e.GetMessages());
+                message = e.GetMessages();
             }
 
             return false;

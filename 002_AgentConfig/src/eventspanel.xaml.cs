@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using AgentCore;
-using AgentConfig;
 
 namespace AgentConfig
 {
@@ -96,7 +95,7 @@ namespace AgentConfig
             foreach (var item in EventsDataGrid.Items)
             {
                 // Match by DbId, because the reloaded list holds new instances.
-                if (item is AgentEvent sf && event2Select.DbId == sf.DbId)
+                if (item is AgentEvent agentEvent && event2Select.DbId == agentEvent.DbId)
                 {
                     EventsDataGrid.SelectedItem = item;
                     EventsDataGrid.ScrollIntoView(item);

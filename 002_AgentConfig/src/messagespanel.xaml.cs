@@ -101,17 +101,17 @@ public partial class MessagesPanel : IBaseDataPanel
 
         // Download and rule buttons only apply to incoming messages, so they are hidden while the
         // outgoing type is shown.
-        var uploadState = (IoType.In == GetCurrentIoType());
-        UserControlExtension.HideElement(ButtonUseRules, !uploadState);
-        UserControlExtension.HideElement(ButtonDownload, !uploadState);
+        var isInbox = IoType.In == GetCurrentIoType();
+        UserControlExtension.HideElement(ButtonUseRules, !isInbox);
+        UserControlExtension.HideElement(ButtonDownload, !isInbox);
     }
 
     void SelectMessage(Message message2Select)
     {
         // A remembered message of the other direction cannot be in the reloaded list, so the
         // search is skipped when the direction was switched.
-        var uploadState = IoType.In == GetCurrentIoType();
-        if (message2Select.IsInbox != uploadState)
+        var isInbox = IoType.In == GetCurrentIoType();
+        if (message2Select.IsInbox != isInbox)
             return;
         foreach (var item in MessagesDataGrid.Items)
             if (item is Message message && message.DbId == message2Select.DbId)

@@ -54,7 +54,7 @@ namespace AgentConfig
         public bool Validate(out string message)
         {
             message = "";
-            if ((PortalConfig) GetData() == null)
+            if (GetData() == null)
             {
                 message = "не выбрана ни одна конфигурация";
                 return false;

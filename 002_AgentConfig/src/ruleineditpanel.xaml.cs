@@ -1,7 +1,6 @@
 using System.Text;
 using System.Windows.Controls;
 using System.Windows.Input;
-using AgentConfig;
 using AgentCore;
 
 namespace AgentConfig

@@ -164,8 +164,8 @@ namespace AgentService
                     UTF8Encoding encoder = new UTF8Encoding(true);
                     foreach (RctTask task in tasks)
                     {
-                        var tt = encoder.GetBytes(task + Environment.NewLine);
-                        fs.Write(tt, 0, tt.Length);
+                        var bytes = encoder.GetBytes(task + Environment.NewLine);
+                        fs.Write(bytes, 0, bytes.Length);
                     }
                     fs.Close();
                 }

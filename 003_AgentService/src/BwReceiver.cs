@@ -295,18 +295,18 @@ namespace AgentService
                             saved = true;
                         }
 
-                        int reqGuidFromLoad = -1;
+                        int loadRequestId = -1;
                         // For a single-message request the request id moves to the loader task and
                         // is cleared here, so the request is finished by the load, not by this
                         // cycle.
                         if (messageFilter.IsSingleMessage)
                         {
-                            reqGuidFromLoad = task2do.RequestId;
+                            loadRequestId = task2do.RequestId;
                             task2do.RequestId = -1;
                         }
 
                         var message2Load = new Message2Load(message, node);
-                        AddTask2Main(new RctTask(BwType.Loader, node.NodeId, message2Load, reqGuidFromLoad), false);
+                        AddTask2Main(new RctTask(BwType.Loader, node.NodeId, message2Load, loadRequestId), false);
                         var info = $"назначена загрузка сообщения { message.Id }";
                         LogInfo(info);
                         DbWorker.SaveEvent(node.NodeId, info, EventType.System, message.Id, message.RuleId, task2do.Resquest4Event, out _);

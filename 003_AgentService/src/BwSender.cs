@@ -170,7 +170,7 @@ namespace AgentService
 
                 // Files go to the error folder only on a validation error or the last allowed
                 // attempt; other failures keep them for a retry.
-                if ((ErrorCode.Validation).Equals(result.Error) || task2do.LastExecution)
+                if (ErrorCode.Validation.Equals(result.Error) || task2do.LastExecution)
                 {
                     SendError(message2Send, node, out var error);
                     if (!error.IsOk)

@@ -22,9 +22,8 @@ namespace AgentService
             Result retRes;
             // The worker argument must be a RequestState; it selects which requests are read. Any
             // other argument fails the run without touching the database.
-            if (task2do.Argument is RequestState)
+            if (task2do.Argument is RequestState state)
             {
-                var state = (RequestState)task2do.Argument;
                 AgentService.LogVersion();
                 var requestList = DbWorker.GetRequests(state, null, out retRes);
                 if (!retRes.IsOk)
@@ -138,7 +137,7 @@ namespace AgentService
             else
                 retRes = new Result { Error = ErrorCode.Fail, Message = "Ошибка обработки заданий", MessageEx = "Неверный аргумент" };
 
-            return (retRes);
+            return retRes;
         }
 
         /// <summary>
@@ -209,7 +208,7 @@ namespace AgentService
                 return true;
             var msg = $"Не найдено ожидающее задание: {request}";
             LogWarn(msg);
-            DbWorker.SaveEvent(request.NodeId, $"Не найдено ожидающее задание: {request}",
+            DbWorker.SaveEvent(request.NodeId, msg,
                 EventType.Warn, request.GetMsgGuid(), null, request.DbId, out _);
             return false;
         }

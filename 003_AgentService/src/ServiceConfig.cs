@@ -60,12 +60,11 @@ namespace AgentService
         int ver = DbWorker.GetDatabaseVersion(out result);
         if (!result.IsOk)
           throw new Exception(result.ToString());
-        Result result2;
-        // The extension version falls back to 0 when the parameter is absent; result2 is never
+        // The extension version falls back to 0 when the parameter is absent; its result is never
         // checked, so a failure here does not stop startup.
-        DbWorker.Config.dbExtVersion = DbWorker.GetDatabaseParameterInt("db_extension_version", 0, out result2);
-        if (ver < 2)
-          throw new Exception(string.Format("Версия БД '{0}' не совпадает с версией сервиса '{1}'", ver, 2));
+        DbWorker.Config.dbExtVersion = DbWorker.GetDatabaseParameterInt("db_extension_version", 0, out _);
+        if (ver < DbUtil.DbVersion)
+          throw new Exception(string.Format("Версия БД '{0}' не совпадает с версией сервиса '{1}'", ver, DbUtil.DbVersion));
         DbWorker.SaveParameter("sc_version", Commons.Version, out result);
         if (!result.IsOk)
           throw new Exception(result.ToString());

@@ -23,7 +23,7 @@ namespace AgentService
       AddTestTasks();
       // A null node means the main thread is not bound to one node; Description shows such tasks
       // as "ВСЕ".
-      MainThread mainT = new MainThread(null, "MainThread", 1);
+      MainThread mainT = new MainThread(null, "MainThread", ServiceConfig.WorkPeriod);
       mainT.AddTask(new RctTask(BwType.Main, null, MainThreadTask.Start), false); //Запуск основных функций
       // Stops the main thread 360 seconds after start, so the console test ends on its own.
       mainT.AddTask(new RctTask(BwType.Main, null, 360, MainThreadTask.Stop), false); //Остановка через заданное время
