@@ -33,9 +33,9 @@ namespace AgentService
                 };
             } else if (task2do.Argument is MessageFilter filter) {
                 ProcessMessageFilter(node, filter, task2do, out result);
-            } else if (task2do.Argument is PereodicJob job1 && CheckType.Quota.Equals(job1.Type)) {
+            } else if (task2do.Argument is PereodicJob quotaJob && CheckType.Quota.Equals(quotaJob.Type)) {
                 GetQuotaInfo(node, out result);
-            } else if (task2do.Argument is PereodicJob job2 && CheckType.Dictionary.Equals(job2.Type)) {
+            } else if (task2do.Argument is PereodicJob dictionaryJob && CheckType.Dictionary.Equals(dictionaryJob.Type)) {
                 GetDictionariesInfo(node, task2do, out result);
             } else {
                 result = new Result
